@@ -181,7 +181,7 @@ namespace PlayEngine
                                                 float prephoneme = 0.1f;
                                                 float postphoneme = 0.4f;
                                                 float.TryParse(paramdata["prePhoneme"].ToString(), out prephoneme);
-                                                float.TryParse(paramdata["prePhoneme"].ToString(), out postphoneme);
+                                                float.TryParse(paramdata["postPhoneme"].ToString(), out postphoneme);
                                                 (speechController as Speech.VOICEVOXController)?.SetPrePhoneme(prephoneme);
                                                 (speechController as Speech.VOICEVOXController)?.SetPostPhoneme(postphoneme);
                                             }
@@ -232,7 +232,7 @@ namespace PlayEngine
                                         {
                                             Console.WriteLine("CoeFont独自設定開始：");
                                             (speechController as Speech.CoeFontController).SetKuten((float)((double)voiceParam["Kuten"]));
-                                            (speechController as Speech.CoeFontController).SetKuten((float)((double)voiceParam["Toten"]));
+                                            (speechController as Speech.CoeFontController).SetToten((float)((double)voiceParam["Toten"]));
                                             (speechController as Speech.CoeFontController).SetAccessKey((string)voiceParam["SA"]);
                                             (speechController as Speech.CoeFontController).SetAccessSecretKey(YukarinetteDist((string)voiceParam["SK"],"Shiorin"));
                                             (speechController as Speech.CoeFontController).SetfontID((string)voiceParam["Voice"]);

@@ -11,6 +11,7 @@ namespace Speech
     public class CoeFontController : SpeechController
     {
         public void SetKuten(float seconds) => Settings["Kuten"] = seconds;
+        public void SetToten(float seconds) => Settings["Toten"] = seconds;
         public void SetAccessKey(string key) => Settings["AccessKey"] = key;
         public void SetAccessSecretKey(string key) => SecretKey = key;
         public void SetfontID(string fontID) => Settings["fontID"] = fontID;
