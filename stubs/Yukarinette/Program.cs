@@ -22,11 +22,11 @@ namespace Yukarinette
                         using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", "PlayEngine", PipeDirection.InOut))
                         {
                             pipe.Connect(10000);
-                            pipe.Write(Encoding.UTF8.GetBytes(line + "\n"));
                             // PlayEngine closes the pipe once it has read the line. On Linux a connection made
                             // while it closes its listener is reset unread instead: then it is made again.
                             try
                             {
+                                pipe.Write(Encoding.UTF8.GetBytes(line + "\n"));
                                 sent = pipe.Read(new byte[1]) == 0;
                             }
                             catch (IOException) { }

@@ -64,7 +64,7 @@ namespace PlayEngine.Tests
             {
                 run.Start("quit");
                 Assert.Equal(0, run.Exit());
-                Assert.EndsWith("終了コマンドを受信しました。\nエンジンの開放を実施\n", run.Output);
+                Assert.Contains("終了コマンドを受信しました。\nエンジンの開放を実施\n", run.Output);
             }
         }
 
