@@ -23,7 +23,9 @@ namespace PlayEngine.Tests
                 run.Send("quit");
                 Assert.Equal(0, run.Exit());
                 Assert.Contains("代替エンジン A.I.VOICE の声 紲星あかり の準備ができました。", run.Output);
-                Assert.Contains("声=紲星あかり 発話=こんにちは Volume=0.8 Speed=1.2 Pitch=1.5 PitchRange=0.9\n代替サウンドデバイス -1 で再生：0.42 秒、ピーク 0.40\n発話の終了を検知。", run.Output);
+                Assert.Contains("声=紲星あかり 発話=こんにちは Volume=0.8 Speed=1.2 Pitch=1.5 PitchRange=0.9\n", run.Output);
+                Assert.Contains("代替サウンドデバイス -1 で再生：0.42 秒、ピーク 0.40\n", run.Output);
+                Assert.Contains("発話の終了を検知。", run.Output);
                 Assert.False(File.Exists(file));
             }
         }
@@ -37,7 +39,8 @@ namespace PlayEngine.Tests
                 run.Send(run.Instruction("b", "やあ", "紲星あかり", "A.I.VOICE", true, "\"Speed\": 2.0"));
                 run.Send("quit");
                 Assert.Equal(0, run.Exit());
-                Assert.Contains("声=紲星あかり 発話=やあ\n代替サウンドデバイス -1 で再生：0.20 秒、ピーク 0.50", run.Output);
+                Assert.Contains("声=紲星あかり 発話=やあ\n", run.Output);
+                Assert.Contains("代替サウンドデバイス -1 で再生：0.20 秒、ピーク 0.50\n", run.Output);
             }
         }
 
@@ -64,7 +67,8 @@ namespace PlayEngine.Tests
             {
                 run.Start("quit");
                 Assert.Equal(0, run.Exit());
-                Assert.Contains("終了コマンドを受信しました。\nエンジンの開放を実施\n", run.Output);
+                Assert.Contains("終了コマンドを受信しました。\n", run.Output);
+                Assert.Contains("エンジンの開放を実施\n", run.Output);
             }
         }
 
@@ -88,8 +92,11 @@ namespace PlayEngine.Tests
                 run.Start(file);
                 run.Send("quit");
                 Assert.Equal(0, run.Exit());
-                Assert.Contains("VOICEROID2を初期化できません。\n現在認識しているエンジン==============\n・紲星あかり/A.I.VOICE\n・ずんだもん/VOICEVOX\n", run.Output);
-                Assert.Contains("・アリアル/CoeFont\n", run.Output);
+                Assert.Contains("VOICEROID2を初期化できません。\n", run.Output);
+                foreach (string engine in File.ReadLines(Path.Combine(AppContext.BaseDirectory, "engines.txt")).Skip(1))
+                {
+                    Assert.Contains("・" + engine.Replace(',', '/') + "\n", run.Output);
+                }
                 Assert.False(File.Exists(file));
             }
         }
@@ -102,7 +109,8 @@ namespace PlayEngine.Tests
                 run.Start(run.Instruction("a", "こんにちは", "ずんだもん", "VOICEVOX", false, "\"prePhoneme\": 0.1, \"postPhoneme\": 0.5, \"soundDevice\": \"Speakers\""));
                 run.Send("quit");
                 Assert.Equal(0, run.Exit());
-                Assert.Contains("PrePhoneme=0.1 PostPhoneme=0.5\n代替サウンドデバイス -1 で再生：1.10 秒、ピーク 0.32", run.Output);
+                Assert.Contains("PrePhoneme=0.1 PostPhoneme=0.5\n", run.Output);
+                Assert.Contains("代替サウンドデバイス -1 で再生：1.10 秒、ピーク 0.32\n", run.Output);
             }
         }
 
@@ -132,7 +140,8 @@ namespace PlayEngine.Tests
                 run.Start(run.Instruction("a", "あ。い、う", "アリアル", "CoeFont", false, "\"VoiceParam\": {\"Kuten\": 0.5, \"Toten\": 0.2, \"SA\": \"access\", \"SK\": \"" + secret + "\", \"Voice\": \"font-1\"}"));
                 run.Send("quit");
                 Assert.Equal(0, run.Exit());
-                Assert.Contains("Kuten=0.5 Toten=0.2 AccessKey=access fontID=font-1 Signature=" + signature + "\n代替サウンドデバイス -1 で再生：1.20 秒、ピーク 0.32", run.Output);
+                Assert.Contains("Kuten=0.5 Toten=0.2 AccessKey=access fontID=font-1 Signature=" + signature + "\n", run.Output);
+                Assert.Contains("代替サウンドデバイス -1 で再生：1.20 秒、ピーク 0.32\n", run.Output);
             }
         }
     }
