@@ -132,6 +132,8 @@ namespace PlayEngine
                                 {
                                     speechController = Speech.SpeechController.GetInstance(engines[1], engines[0]+"64");
                                 }
+                                beforeEng1 = engines[0];
+                                beforeEng2 = engines[1];
                             }
                             if (speechController != null)
                             {

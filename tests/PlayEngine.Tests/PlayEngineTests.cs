@@ -45,18 +45,22 @@ namespace PlayEngine.Tests
         }
 
         [Fact]
-        public void Job2_SpeaksPipedPathsInTheOrderTheyCame()
+        public void Job2_SpeaksPipedPathsInTheOrderTheyCameAndKeepsAnUnchangedEngine()
         {
             using (Run run = new Run(true))
             {
                 run.Start(run.Instruction("a", "一番", "紲星あかり", "A.I.VOICE", true, null));
                 run.Send(run.Instruction("b", "二番", "ずんだもん", "VOICEVOX", true, null));
                 run.Send(run.Instruction("c", "三番", "紲星あかり", "A.I.VOICE", true, null));
+                run.Send(run.Instruction("d", "四番", "紲星あかり", "A.I.VOICE", true, null));
                 run.Send("quit");
                 Assert.Equal(0, run.Exit());
                 int first = run.Output.IndexOf("発話=一番");
                 int second = run.Output.IndexOf("発話=二番");
                 Assert.True(first >= 0 && first < second && second < run.Output.IndexOf("発話=三番"), run.Output);
+                Assert.Contains("発話=四番", run.Output);
+                // The fourth file names the third one's engine, which is kept.
+                Assert.Equal(3, run.Output.Split("エンジンの切り替えを行います").Length - 1);
             }
         }
 
