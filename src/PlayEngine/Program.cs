@@ -349,8 +349,8 @@ namespace PlayEngine
                 {
                     j = 1;
                 }
-                s[i] = (byte)((int)s[i] ^ (int)k[j - 1]);
-                result += string.Format("{0:000}", (int)s[i]);
+                s[i] = (byte)(s[i] ^ k[j - 1]);
+                result += string.Format("{0:000}", s[i]);
             }
             return result;
         }
@@ -358,8 +358,8 @@ namespace PlayEngine
         static string YukarinetteDist(string byt, string key)
         {
             Byte[] k = Encoding.ASCII.GetBytes(key);
-            Byte[] s = new byte[(int)byt.Length / 3];
-            for (int i = 0; i < (int)byt.Length / 3; i++)
+            Byte[] s = new byte[byt.Length / 3];
+            for (int i = 0; i < byt.Length / 3; i++)
             {
                 s[i] = byte.Parse(byt.Substring(i * 3, 3));
             }
@@ -374,7 +374,7 @@ namespace PlayEngine
                 {
                     j = 1;
                 }
-                s[i] = (byte)((int)s[i] ^ (int)k[j - 1]);
+                s[i] = (byte)(s[i] ^ k[j - 1]);
             }
             return Encoding.ASCII.GetString(s);
         }
