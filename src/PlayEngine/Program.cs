@@ -106,7 +106,7 @@ namespace PlayEngine
                         if (File.Exists(path))
                         {
                             Console.WriteLine("発話スレッドは発話指示を開始します。");
-                            Dictionary<string, object> paramdata = new Dictionary<string, object>();
+                            Dictionary<string, object> paramdata;
                             using (StreamReader sr = new StreamReader(path, Encoding.UTF8))
                             {
                                 paramdata = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, object>>(sr.ReadToEnd());
@@ -192,8 +192,7 @@ namespace PlayEngine
                                     }
                                     if (paramdata.ContainsKey("VoiceParam"))
                                     {
-                                        Dictionary<string, object> voiceParam = new Dictionary<string, object>();
-                                        voiceParam = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, object>>(paramdata["VoiceParam"].ToString());
+                                        Dictionary<string, object> voiceParam = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, object>>(paramdata["VoiceParam"].ToString());
                                         if (speechController.GetType()==typeof(Speech.CeVIOAIController))
                                         {
                                             foreach (var keyp in voiceParam)
