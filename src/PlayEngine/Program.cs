@@ -235,7 +235,7 @@ namespace PlayEngine
                                             (speechController as Speech.CoeFontController).SetKuten((float)((double)voiceParam["Kuten"]));
                                             (speechController as Speech.CoeFontController).SetToten((float)((double)voiceParam["Toten"]));
                                             (speechController as Speech.CoeFontController).SetAccessKey((string)voiceParam["SA"]);
-                                            (speechController as Speech.CoeFontController).SetAccessSecretKey(YukarinetteDist((string)voiceParam["SK"],"Shiorin"));
+                                            (speechController as Speech.CoeFontController).SetAccessSecretKey(YukarinetteDec((string)voiceParam["SK"],"Shiorin"));
                                             (speechController as Speech.CoeFontController).SetfontID((string)voiceParam["Voice"]);
                                         }
                                     }
@@ -354,7 +354,7 @@ namespace PlayEngine
             return result;
         }
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        static string YukarinetteDist(string byt, string key)
+        static string YukarinetteDec(string byt, string key)
         {
             Byte[] k = Encoding.ASCII.GetBytes(key);
             Byte[] s = new byte[byt.Length / 3];
