@@ -14,7 +14,7 @@ namespace PlayEngine.Tests
     public class PlayEngineTests
     {
         [Fact]
-        public void Job1_SpeaksTheFileGivenAtStartAndDeletesIt()
+        public void SpeaksTheFileGivenAtStartAndDeletesIt()
         {
             using (Run run = new Run(true))
             {
@@ -31,7 +31,7 @@ namespace PlayEngine.Tests
         }
 
         [Fact]
-        public void Job1_PassesOverAMissingPathAndLeavesSettingsUnsetForNoSettings()
+        public void PassesOverAMissingPathAndLeavesSettingsUnsetForNoSettings()
         {
             using (Run run = new Run(true))
             {
@@ -45,7 +45,7 @@ namespace PlayEngine.Tests
         }
 
         [Fact]
-        public void Job2_SpeaksPipedPathsInTheOrderTheyCameAndKeepsAnUnchangedEngine()
+        public void SpeaksPipedPathsInTheOrderTheyCameAndKeepsAnUnchangedEngine()
         {
             using (Run run = new Run(true))
             {
@@ -65,7 +65,7 @@ namespace PlayEngine.Tests
         }
 
         [Fact]
-        public void Job3_QuitEndsTheLoopReleasesTheEngineAndExitsWithZero()
+        public void QuitEndsTheLoopReleasesTheEngineAndExitsWithZero()
         {
             using (Run run = new Run(false))
             {
@@ -77,7 +77,7 @@ namespace PlayEngine.Tests
         }
 
         [Fact]
-        public void Job4_EndsWithOneWhenNoYukarinetteRuns()
+        public void EndsWithOneWhenNoYukarinetteRuns()
         {
             using (Run run = new Run(false))
             {
@@ -88,7 +88,7 @@ namespace PlayEngine.Tests
         }
 
         [Fact]
-        public void Job5_NamesTheMissingEngineListsTheKnownOnesAndDeletesTheFile()
+        public void NamesTheMissingEngineListsTheKnownOnesAndDeletesTheFile()
         {
             using (Run run = new Run(true))
             {
@@ -106,7 +106,7 @@ namespace PlayEngine.Tests
         }
 
         [Fact]
-        public void Job6_VoicevoxRecordsWithItsSilencesAndPlaysAtVolume()
+        public void VoicevoxRecordsWithItsSilencesAndPlaysAtVolume()
         {
             using (Run run = new Run(true))
             {
@@ -119,7 +119,7 @@ namespace PlayEngine.Tests
         }
 
         [Fact]
-        public void Job7_CevioEnginesTakeEachVoiceParamButName()
+        public void CevioEnginesTakeEachVoiceParamButName()
         {
             using (Run run = new Run(true))
             {
@@ -135,7 +135,7 @@ namespace PlayEngine.Tests
         }
 
         [Fact]
-        public void Job8_CoefontTakesItsPausesKeysAndFont()
+        public void CoefontTakesItsPausesKeysAndFont()
         {
             using (Run run = new Run(true))
             {
